@@ -121,13 +121,12 @@ namespace Analyzer
 
         /// <summary>
         /// Scan values come in triples of bssid, frequency and level, starting at
-        /// cidx_ScanningSample. The loop needs index+3 below Count, so a triple that ends exactly
-        /// at the end of the list is not read. Access points found in one scan are chained
-        /// together, so they all end up in the same locale.
+        /// cidx_ScanningSample; a triple that the list cuts short is not read. Access points found
+        /// in one scan are chained together, so they all end up in the same locale.
         /// </summary>
         public void StoreScanSample(int cidx_ScanningSample, List<Interval.wifi_ctrSample> wifi_ctrvals, DateTime time) {
             ApData newCurrAp = null;
-            for (int psendParseIndex = cidx_ScanningSample; wifi_ctrvals != null && psendParseIndex + 3 < wifi_ctrvals.Count; psendParseIndex += 3)
+            for (int psendParseIndex = cidx_ScanningSample; wifi_ctrvals != null && psendParseIndex + 2 < wifi_ctrvals.Count; psendParseIndex += 3)
             {
                 string bssid = (wifi_ctrvals[psendParseIndex].wifiType == Interval.wifiSampleTypes.wifiApBssid) ? wifi_ctrvals[psendParseIndex].wifiString : "";
                 int frequency = (wifi_ctrvals[psendParseIndex + 1].wifiType == Interval.wifiSampleTypes.wifiApFrequency) ? wifi_ctrvals[psendParseIndex + 1].val : -1;
@@ -140,7 +139,7 @@ namespace Analyzer
                 }
                 else
                 {
-                    Program.globalData.addmsg("Warning: Invalid Wifi Scan. Alledged bssid:'" + bssid + "'");
+                    globalData.addmsg("Warning: Invalid Wifi Scan. Alledged bssid:'" + bssid + "'");
                 }
             }
         }

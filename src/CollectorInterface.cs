@@ -86,9 +86,11 @@ namespace Analyzer
         {
             try
             {
-                string esrvexe = "C:\\Program Files\\Sony\\PELVOVAN Care\\esrv\\esrv";
+                // The ESRV_DIR environment variable names the folder esrv is in.
+                string esrvdir = Environment.GetEnvironmentVariable("ESRV_DIR") ?? "C:\\Program Files\\Sony\\PELVOVAN Care\\esrv";
+                string esrvexe = esrvdir + "\\esrv";
                 ProcessStartInfo myInfo = new ProcessStartInfo(esrvexe);
-                myInfo.WorkingDirectory = "C:\\Program Files\\Sony\\PELVOVAN Care\\esrv";
+                myInfo.WorkingDirectory = esrvdir;
                 myInfo.Arguments = strCmdLine;
 				// UseShellExecute must be false for RedirectStandardOutput to be allowed.
 				myInfo.UseShellExecute = false;

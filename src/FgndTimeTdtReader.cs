@@ -44,7 +44,7 @@ namespace Analyzer
                 {
                     if (pathname == "Unknown")
                     {
-                        Program.globalData.addmsg("FgndReadFile Failed, fgnd file not found: <" + pathname + ">");
+                        globalData.addmsg("FgndReadFile Failed, fgnd file not found: <" + pathname + ">");
                         return reports;
                     }
                     StreamReader sr = new StreamReader(pathname);
@@ -118,7 +118,7 @@ namespace Analyzer
                 }
                 catch (Exception e)
                 {
-                    Program.globalData.addmsg("FgndReadFile Failed: <" + pathname + ">. Message: " + e.Message);
+                    globalData.addmsg("FgndReadFile Failed: <" + pathname + ">. Message: " + e.Message);
                     throw new ReptReadException("FgndReadFile Failed: <" + pathname + ">. Message: " + e.Message);
                 }
             }
@@ -292,7 +292,7 @@ namespace Analyzer
                 {
                     sumHist.Add(hist.Key, 0);
                 }
-                sum += (double)hist.Value;
+                sum += (double)hist.Key * hist.Value;
                 sumHist[hist.Key] += hist.Value;
             }
             return sumHist;

@@ -142,7 +142,7 @@ namespace Analyzer
             foreach (KeyValuePair<string, ApData> data in apRegistry.apDict)
             {
                 // Access points whose authentication is still Unknown are left out of the list.
-                if (data.Value.authAlgo != ApData.AuthAlgos.Unknown)
+                if (data.Value.authAlgo != ApData.AuthAlgoEnum.UNKNOWN_ALGO)
                 {
                     sw.WriteLine("{0},{1},{2},{3},{4}",
                         data.Value.connectEnd.ToString(dateFormat), data.Value.apId, data.Value.securityEnabled,

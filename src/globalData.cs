@@ -10,6 +10,17 @@ using System.Management;
 namespace Analyzer
 {
     /// <summary>
+    /// The program's log: every message is written as one line to standard error.
+    /// </summary>
+    public class globalData
+    {
+        public static void addmsg(string msg)
+        {
+            Console.Error.WriteLine(msg);
+        }
+    }
+
+    /// <summary>
     /// Controls the "SampleCollector" Windows service; every action swallows its exceptions, so
     /// callers must check status to see the result.
     /// </summary>

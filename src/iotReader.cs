@@ -69,7 +69,7 @@ namespace Analyzer
             catch (Exception e)
             {
                 if (sr != null) sr.Close();
-                Program.globalData.addmsg("ApFileRestore Failed: <" + pathname + ">. Message: " + e.Message);
+                globalData.addmsg("ApFileRestore Failed: <" + pathname + ">. Message: " + e.Message);
                 // On any failure the access point file is deleted, so later runs do not keep
                 // failing on the same content.
                 DirectoryInfo theDir = new DirectoryInfo(DtConfig.DirName);

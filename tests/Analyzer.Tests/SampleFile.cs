@@ -12,7 +12,7 @@ namespace Analyzer.Tests
     /// <summary>
     /// Writes a version 5 sample file (.da5) in the layout that smgr reads.
     /// </summary>
-    class SampleFile
+    public class SampleFile
     {
         public DateTime Start, End;
         public bool Summary;

@@ -15,7 +15,6 @@ namespace Analyzer.Tests
     public class SampleFile
     {
         public DateTime Start, End;
-        public bool Summary;
         readonly MemoryStream modules = new MemoryStream(), procs = new MemoryStream(), samples = new MemoryStream();
         readonly List<string> strings = new List<string>();
         uint nmodules, nprocs, nsamples;
@@ -72,7 +71,7 @@ namespace Analyzer.Tests
             using (var w = new BinaryWriter(File.Create(path)))
             {
                 w.Write(5); w.Write(0u); w.Write(nmodules); w.Write(nprocs); w.Write(1u);
-                w.Write(nsamples); w.Write(Summary ? nsamples + 1 : nsamples);
+                w.Write(nsamples); w.Write(nsamples);
                 w.Write(Start.ToFileTime()); w.Write(End.ToFileTime()); w.Write(10000000UL);
                 w.Write(2); w.Write(strings.Count);
                 w.Write(modules.ToArray()); w.Write(procs.ToArray());

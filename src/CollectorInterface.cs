@@ -38,6 +38,7 @@ namespace Analyzer
 							respons.Add(subKeyName);
 						}
 					}
+                    Key.Close();
 				}
 			}
 			catch
@@ -67,6 +68,7 @@ namespace Analyzer
                 }
                 // If the launch failed, reading ExitCode throws and the catch below returns false.
                 currStatus.exitCode = myProcess.ExitCode;
+                myProcess.Close();
                 return true;
             }
             catch( Exception e)
@@ -185,17 +187,19 @@ namespace Analyzer
                     retval = false;
                     while ((retval == false) && ( lockcount < 5 ))
                     {
+                        FileStream fs = null;
                         try
                         {
                             // Opening for write fails while esrv still holds the file, so success
                             // means it has finished writing.
-                            FileStream fs = new FileStream(dirName + "\\" + retname, System.IO.FileMode.Open, System.IO.FileAccess.Write);
+                            fs = new FileStream(dirName + "\\" + retname, System.IO.FileMode.Open, System.IO.FileAccess.Write);
                             fs.Lock(0, 1);
                             fs.Close();
                             retval = true;
                         }
                         catch (Exception e )
                         {
+                            if (fs != null) fs.Close();
                             Thread.Sleep(1000);
                             lockcount++;
                             // i is the find-loop counter, not lockcount, so it does not show the

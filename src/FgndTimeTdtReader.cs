@@ -40,6 +40,7 @@ namespace Analyzer
             foreach (var fgndfilename in fgndFiles)
             {
                 pathname = fgndfilename.FullName;
+                StreamReader sr = null;
                 try
                 {
                     if (pathname == "Unknown")
@@ -47,7 +48,7 @@ namespace Analyzer
                         globalData.addmsg("FgndReadFile Failed, fgnd file not found: <" + pathname + ">");
                         return reports;
                     }
-                    StreamReader sr = new StreamReader(pathname);
+                    sr = new StreamReader(pathname);
                     string linestr = null;
                     string incommingSeparator = ",";
                     char[] iosep = incommingSeparator.ToCharArray();
@@ -121,6 +122,10 @@ namespace Analyzer
                     globalData.addmsg("FgndReadFile Failed: <" + pathname + ">. Message: " + e.Message);
                     throw new ReptReadException("FgndReadFile Failed: <" + pathname + ">. Message: " + e.Message);
                 }
+                finally
+                {
+                    if (sr != null) sr.Close();
+                }
             }
             return reports;
         }
@@ -133,7 +138,7 @@ namespace Analyzer
             internal double _nrSamples;
             internal double _AveFracDesktop;
             internal double[] _BinLim = new double[] { 0, 25, 50, 75, 100 };
-            internal int nrHistEntries = _nrHistoField;
+            internal int nrHistEntries = 5; // 0, 25, 50, 75 and Above 75
             internal double[] _Samples;
 
             public void ReptParse(string[] fields)
@@ -142,10 +147,9 @@ namespace Analyzer
                 _Date = DateTime.ParseExact(fields[0], "MM/dd/yyyy", enCultureInfo);
                 // Exe names are lowercased so rows that differ only in case merge into one entry.
                 _ExeNamelc = (fields[1].ToLowerInvariant());
-                _nrSamples = Double.Parse(fields[2]);
-                _AveFracDesktop = Double.Parse(fields[3]);
-                // The histogram reads fields 4 to 7. The "Above 75" column described at field 8 is
-                // not read.
+                _nrSamples = Double.Parse(fields[2], enCultureInfo);
+                _AveFracDesktop = Double.Parse(fields[3], enCultureInfo);
+                // The histogram reads fields 4 to 8.
                 HistoParse(fields, FgndWindowReptRow._nrHistoField, nrHistEntries, out _Samples);
             }
 
@@ -154,7 +158,7 @@ namespace Analyzer
                 amt = new double[n];
                 for (int i = 0; i < n; ++i)
                 {
-                    amt[i] = Double.Parse(fields[nrBase + i]);
+                    amt[i] = Double.Parse(fields[nrBase + i], enCultureInfo);
                 }
             }
         }
@@ -205,7 +209,7 @@ namespace Analyzer
             {
                 _Date = DateTime.ParseExact(fields[0], "MM/dd/yyyy", enCultureInfo);
                 _ExeNamelc = (fields[1].ToLowerInvariant());
-                _TotSec = Double.Parse(fields[2]);
+                _TotSec = Double.Parse(fields[2], enCultureInfo);
             }
         }
         public class FgndTime
@@ -254,8 +258,7 @@ namespace Analyzer
         public string dateTimeFormat = @"MM\/dd\/yyyy HH\:mm\:ss";
 
         /// <summary>
-        /// Writes one line per date: the sample count, then the bins. sum stays 0, so the written
-        /// average is 0, or NaN when a date has no samples.
+        /// Writes one line per date: the sample count, the average bin, then the bins.
         /// </summary>
         public void WriteHistogram(string apId, SortedDictionary<DateTime, SortedDictionary<int, int>> histograms)
         {
@@ -268,6 +271,7 @@ namespace Analyzer
                 foreach (var hist in kvp.Value)
                 {
                     samples += hist.Value;
+                    sum += (double)hist.Key * hist.Value;
                 }
                 sw.Write("{0},{1},{2},{3}", kvp.Key.ToString(dateFormat), apId, samples, sum / (double)samples);
                 // Brief mode drops the brackets and spaces around each bin and count pair.

@@ -32,13 +32,11 @@ namespace Analyzer
         {
             foreach (KeyValuePair<DateTime, SortedDictionary<string, SortedDictionary<string, Int32>>> da in wifiErrorTable.errorDict)
             {
-                sw.Write("{0},", da.Key.Date.ToString(dateFormat));
                 foreach (KeyValuePair<string, SortedDictionary<string, Int32>> err_sdict in da.Value)
                 {
+                    sw.Write("{0},", da.Key.Date.ToString(dateFormat));
                     sw.Write("{0}", err_sdict.Key);
-                    // In brief mode the error name and its pairs run on with no separator before
-                    // the first pair.
-                    string fmtStr = (brief ? "{0},{1}," : ",  [{0},{1}]");
+                    string fmtStr = (brief ? ",{0},{1}" : ",  [{0},{1}]");
                     foreach (KeyValuePair<string, Int32> apc in err_sdict.Value)
                         sw.Write(fmtStr, apc.Key, apc.Value);
                     sw.WriteLine();
@@ -568,9 +566,12 @@ namespace Analyzer
             // file.
             string wifiFile = DtConfig.FullPathname(DtConfig.WifiFileName);
             string apFile = DtConfig.FullPathname(DtConfig.ApFileName); //For associated AP files
+            StreamWriter sw18 = null;
+            StreamWriter swap = null;
+            bool saved = false;
             try
             {
-                StreamWriter sw18 = new StreamWriter(wifiFile);
+                sw18 = new StreamWriter(wifiFile);
                 sw18.AutoFlush = true;
 
                 //In case there is more than one Interface/Card, do it for each combination.
@@ -616,7 +617,7 @@ namespace Analyzer
                     {
                         File.Delete(apFile);
                     }
-                    StreamWriter swap = new StreamWriter(apFile);
+                    swap = new StreamWriter(apFile);
                     swap.AutoFlush = true;
 
                     ApFileSave apFileSave = new ApFileSave(swap);
@@ -629,12 +630,15 @@ namespace Analyzer
                     swap.Close();
                 }
                 sw18.Close();
+                saved = true;
             }
             catch (Exception e)
             {
                 globalData.addmsg("Warning: Exception writing wifi Summary to file: <" + wifiFile + ">. Exception: <" + e.Message + ">.");
-                // On failure both partial outputs are removed, so MoveToUpload below finds no file
-                // and uploads nothing.
+                // On failure both partial outputs are closed and removed, so MoveToUpload below
+                // finds no file and uploads nothing.
+                if (sw18 != null) sw18.Dispose();
+                if (swap != null) swap.Dispose();
                 if (File.Exists(wifiFile))
                 {
                     File.Delete(wifiFile);
@@ -645,10 +649,10 @@ namespace Analyzer
                 }
             }
 
-            // Upload and clean-up run even after a failed write, so the collected files are
-            // deleted either way.
+            // Upload and clean-up run even after a failed write, but the Wi-Fi sample files are
+            // kept then for a later run.
             MoveToUpload(wifiFile, DtConfig.WifiFileName, DtConfig);
-            DeleteFiles(DtConfig.DirName, DtScpWifiConfigSetup.FIND_WIFI_FILES);
+            if (saved) DeleteFiles(DtConfig.DirName, DtScpWifiConfigSetup.FIND_WIFI_FILES);
             DeleteFiles(DtConfig.DirName, DtScpWifiConfigSetup.FIND_MERGE_FILES);
             DeleteFiles(DtConfig.DirName, DtScpWifiConfigSetup.FIND_COUNTER_FILES);
             DeleteFiles(DtConfig.DirName, DtScpWifiConfigSetup.FIND_SAMPLE_FILES);
@@ -717,6 +721,8 @@ namespace Analyzer
             // Holds the name of the file being copied, so the warning names the source that
             // failed.
             string sources = "Unknown";
+            StreamWriter sw = null;
+            StreamReader sr = null;
             try
             {
                 DirectoryInfo tdtDirInfo = new DirectoryInfo(concatFromFolder);
@@ -727,7 +733,7 @@ namespace Analyzer
                 {
                     return;
                 }
-                StreamWriter sw = new StreamWriter(concatTo);
+                sw = new StreamWriter(concatTo);
                 sw.AutoFlush = true;
                 sw.WriteLine("[VersionDate]");
                 sw.WriteLine("{0}", DtConfig.VersionDate.ToString("MM\\/dd\\/yyyy HH\\:mm\\:ss"));
@@ -737,7 +743,7 @@ namespace Analyzer
                 foreach (FileInfo tdt in tdtInfo)
                 {
                     sources = tdt.Name;
-                    StreamReader sr = (StreamReader)tdt.OpenText();
+                    sr = (StreamReader)tdt.OpenText();
                     if (sr != null)
                     {
                         while (!sr.EndOfStream)
@@ -759,6 +765,11 @@ namespace Analyzer
             catch (Exception e)
             {
                 globalData.addmsg("Warning: Exception while concatenating tdt files. Src: <" + sources + ">; Dst:<" + concatTo + ">: " + e.Message);
+            }
+            finally
+            {
+                if (sr != null) sr.Close();
+                if (sw != null) sw.Close();
             }
         }
 

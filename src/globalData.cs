@@ -103,8 +103,8 @@ namespace Analyzer
             catch { }
         }
         /// <summary>
-        /// Restarts the service with these settings as start arguments; a running service is
-        /// stopped first because arguments are only read at start.
+        /// Restarts the service with these settings as start arguments; a running or paused
+        /// service is stopped first because arguments are only read at start.
         /// </summary>
         public void start(string dirname, int nsamples, int proc_interval, 
             int mod_interval, int sample_interval)
@@ -112,7 +112,7 @@ namespace Analyzer
             try
             {
                 svcCtl.Refresh();
-                if (svcCtl.Status == ServiceControllerStatus.Running)
+                if (svcCtl.Status == ServiceControllerStatus.Running || svcCtl.Status == ServiceControllerStatus.Paused)
                 {
                     svcCtl.Stop();
                 }
@@ -191,9 +191,10 @@ namespace Analyzer
                 return;
             }
 
+            StreamReader sr = null;
             try
             {
-                StreamReader sr = new System.IO.StreamReader(filename);
+                sr = new System.IO.StreamReader(filename);
 
                 while (!sr.EndOfStream)
                 {
@@ -233,6 +234,10 @@ namespace Analyzer
             catch (Exception e)
             {
                 globalData.addmsg("Warning: Could not read Application table " + filename + ": Exception " + e.ToString());
+            }
+            finally
+            {
+                if (sr != null) sr.Close();
             }
             return;
         }
@@ -289,8 +294,10 @@ namespace Analyzer
                     rk1 = rk.OpenSubKey(x.ToString(), rkp);
                     // "NONE" is stored when the processor has no name string.
                     processors[x] = (string)rk1.GetValue("ProcessorNameString", "NONE");
+                    rk1.Close();
 
                 }
+                rk.Close();
             }
             else
             {

@@ -86,6 +86,8 @@ namespace Analyzer
                     // Capacity comes back from WMI as a UInt64, so the unbox cast must stay ulong.
                     localCapacity += (ulong)pm["Capacity"];
                 }
+                pmCollection.Dispose();
+                mosResults.Dispose();
                 return localCapacity;
             }
 
@@ -106,6 +108,7 @@ namespace Analyzer
                         }
                     }
                 }
+                mosResults.Dispose();
                 return graphicsName;
             }
 
@@ -334,8 +337,7 @@ namespace Analyzer
                     string systemFirstBootDate, FgndTimeTdtReader.FgndReports fgndReports,
                     Interval.dtConfigInfo DTConfig)
         {
-            // The day still being built is only added to the master list here. Calling save twice
-            // would add the same day again.
+            // The day still being built is only added to the master list here.
             if (_procListCurrDay != null)
             {
                 addADaysDataToMasterList();
@@ -349,33 +351,38 @@ namespace Analyzer
                 return;
             }
 
-            pListFile.Write(createFileHeader(pcSerialNum, systemFirstBootDate));
-
-            /* The  t.tt files contain the fg/bg transition times for processes.  We will get this
-             * information from the FgndTimeTdtReader.FgndReports object.
-             */
-            foreach (DailyProcessList dailyPSmry in this.listOf_DailyProcList)
+            try
             {
-                StringBuilder plistLine = new StringBuilder("<pList:" +
-                    inProperCSV(dailyPSmry.startTimeInFile.ToString(@"MM\/dd\/yyyy HH\:mm\:ss")) + PROCESS_DATA_DELIM +
-                    inProperCSV(dailyPSmry.endTimeInFile.ToString(@"MM\/dd\/yyyy HH\:mm\:ss")) + PROCESS_DATA_DELIM +
-                    inProperCSV(dailyPSmry.totalTimeInFilesToday.ToString()) + ">\n");
+                pListFile.Write(createFileHeader(pcSerialNum, systemFirstBootDate));
 
-                Dictionary<ProcessNameNVer, ProcSmryData>.KeyCollection procKeys = dailyPSmry.processList.Keys;
-                foreach (ProcessNameNVer procNmeNVer in procKeys)
+                /* The  t.tt files contain the fg/bg transition times for processes.  We will get this
+                 * information from the FgndTimeTdtReader.FgndReports object.
+                 */
+                foreach (DailyProcessList dailyPSmry in this.listOf_DailyProcList)
                 {
-                    plistLine.Append(inProperCSV(procNmeNVer.getProcName()) + PROCESS_DATA_DELIM +
-                                        inProperCSV(procNmeNVer.getVersion()) + PROCESS_DATA_DELIM);
-                    string fgndString = fgndToString(procNmeNVer.getProcName(), dailyPSmry.startTimeInFile.Date, fgndReports);
-                    plistLine.Append(dailyPSmry.processList[procNmeNVer].procSmryInOutputFormat(procNmeNVer, fgndString));
-                    plistLine.Append("\n");
+                    StringBuilder plistLine = new StringBuilder("<pList:" +
+                        inProperCSV(dailyPSmry.startTimeInFile.ToString(@"MM\/dd\/yyyy HH\:mm\:ss")) + PROCESS_DATA_DELIM +
+                        inProperCSV(dailyPSmry.endTimeInFile.ToString(@"MM\/dd\/yyyy HH\:mm\:ss")) + PROCESS_DATA_DELIM +
+                        inProperCSV(dailyPSmry.totalTimeInFilesToday.ToString()) + ">\n");
+
+                    Dictionary<ProcessNameNVer, ProcSmryData>.KeyCollection procKeys = dailyPSmry.processList.Keys;
+                    foreach (ProcessNameNVer procNmeNVer in procKeys)
+                    {
+                        plistLine.Append(inProperCSV(procNmeNVer.getProcName()) + PROCESS_DATA_DELIM +
+                                            inProperCSV(procNmeNVer.getVersion()) + PROCESS_DATA_DELIM);
+                        string fgndString = fgndToString(procNmeNVer.getProcName(), dailyPSmry.startTimeInFile.Date, fgndReports);
+                        plistLine.Append(dailyPSmry.processList[procNmeNVer].procSmryInOutputFormat(procNmeNVer, fgndString));
+                        plistLine.Append("\n");
+                    }
+
+                    plistLine.Append("</pList>\n");
+                    pListFile.Write(plistLine.ToString());
                 }
-
-                plistLine.Append("</pList>\n");
-                pListFile.Write(plistLine.ToString());
             }
-
-            pListFile.Close();
+            finally
+            {
+                pListFile.Close();
+            }
             copyPlistFileToUploadDir(directory, DTConfig);
         } // saveProcessSummary
 
@@ -588,7 +595,7 @@ namespace Analyzer
             _procListCurrDay.startTimeInFile = _startTimeCurrDay;
             _procListCurrDay.endTimeInFile = _endTimeCurrDay;
             _procListCurrDay.totalTimeInFilesToday = _totalTimeInFilesToday;
-            listOf_DailyProcList.Add(_procListCurrDay);
+            if (!listOf_DailyProcList.Contains(_procListCurrDay)) listOf_DailyProcList.Add(_procListCurrDay);
         }
 
         private void addProcessDataToSmry(smgr aSmplFlMgr)

@@ -73,6 +73,11 @@ namespace System.ServiceProcess
             services[name] = ServiceControllerStatus.Stopped;
         }
 
+        public void Pause()
+        {
+            services[name] = ServiceControllerStatus.Paused;
+        }
+
         public void Continue()
         {
             services[name] = ServiceControllerStatus.Running;

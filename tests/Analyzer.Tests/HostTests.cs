@@ -21,6 +21,12 @@ namespace Analyzer.Tests
             Assert.True(collector.status(out status));
             Assert.Equal(ServiceControllerStatus.Running, status);
 
+            // A paused collector is restarted with the new settings too.
+            new ServiceController("SampleCollector").Pause();
+            collector.start(SampleFile.NewFolder(), 10, 60, 600, 7);
+            Assert.Equal(0, collector.collstatus(out header));
+            Assert.Equal(7, header.sample_interval);
+
             collector.stop();
             Assert.True(collector.status(out status));
             Assert.Equal(ServiceControllerStatus.Stopped, status);

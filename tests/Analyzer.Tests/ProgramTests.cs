@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace Analyzer.Tests
@@ -36,14 +38,14 @@ namespace Analyzer.Tests
             File.WriteAllText(dir + "/batt-screen1.td5", "battery row\n");
             File.WriteAllText(dir + "/therm1.td5", "thermal row\n");
             Directory.CreateDirectory(dir + "/userlogs");
-            File.WriteAllText(dir + "/userlogs/fgnd1.td5", "[FgndExeWinSize]\n03/02/2026,App.exe,10,0.5,1,2,3,4,0\n[FgndExeTime]\n03/02/2026,App.exe,12.5\n");
+            File.WriteAllText(dir + "/userlogs/fgnd1.td5", "[FgndExeWinSize]\n03/02/2026,App.exe,10,0.5,1,2,3,4,5\n[FgndExeTime]\n03/02/2026,App.exe,12.5\n");
 
             SampleFile.Logged(() => Program.Main(new[] { dir }));
 
             string upload = dir + "/UpldReports/";
             string today = DateTime.Now.ToString("yyyyMMdd");
             string plist = File.ReadAllText(Directory.GetFiles(upload, "*.plist").Single());
-            Assert.Contains("\napp.exe,0.0.0.0,S-1-5-18 Fgnd:12.50:1.00 2.00 3.00 4.00,03/02/2026 10:05:00,", plist);
+            Assert.Contains("\napp.exe,0.0.0.0,S-1-5-18 Fgnd:12.50:1.00 2.00 3.00 4.00 5.00,03/02/2026 10:05:00,", plist);
             Assert.Contains("\napp.exe,0.0.0.0,S-1-5-18 ,03/03/2026 10:05:00,", plist);
             Assert.Contains("[WifiStates]", File.ReadAllText(upload + "WIFI" + today + ".tdt"));
             Assert.EndsWith("Battery,03/02/2026 10:00:00,03/02/2026 10:11:00\nbattery row\n", File.ReadAllText(upload + "BATT" + today + ".tdt"));
@@ -52,6 +54,28 @@ namespace Analyzer.Tests
             Assert.True(File.Exists(dir + "/AP.td5"));
             Assert.Empty(Directory.GetFiles(dir, "w*").Concat(Directory.GetFiles(dir, "*.td5").Where(f => !f.EndsWith("AP.td5"))));
             Assert.Empty(Directory.GetFiles(dir + "/userlogs"));
+        }
+
+        [Fact]
+        public void ForegroundNumbersReadTheSameUnderACommaDecimalCulture()
+        {
+            string dir = SampleFile.NewFolder();
+            Directory.CreateDirectory(dir + "/userlogs");
+            File.WriteAllText(dir + "/userlogs/fgnd1.td5", "[FgndExeWinSize]\n03/02/2026,App.exe,10,0.5,1,2,3,4,5.5\n[FgndExeTime]\n03/02/2026,App.exe,12.5\n");
+            var config = new Interval.dtConfigInfo { DirName = dir, FindFgndFiles = DtScpWifiConfigSetup.FIND_FGND_FILES };
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                FgndTimeTdtReader.FgndReports reports = new FgndTimeTdtReader().ReadFile(config);
+
+                Assert.Equal(12.5, reports.times.date_exe_timeDict[Day1.Date]["app.exe"]._TotSec);
+                Assert.Equal(new[] { 1, 2, 3, 4, 5.5 }, reports.windows.date_exe_sizeDict[Day1.Date]["app.exe"]._Samples);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

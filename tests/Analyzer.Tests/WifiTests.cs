@@ -14,7 +14,7 @@ namespace Analyzer.Tests
 
         static string Id(string bssid) { return new ApHash().GetApHash(bssid); }
 
-        // A connection to A, a scan seeing A and B, an error, a move to B, and a disconnect.
+        // A connection to A, a scan seeing A and B, an error, a move to B, and a disconnect with a second error.
         static void WriteWifiFile(string path)
         {
             new SampleFile(T0, T0.AddMinutes(6))
@@ -25,7 +25,7 @@ namespace Analyzer.Tests
                 .Wifi(W.wifiApBssid, B).Wifi(W.wifiApFrequency, 5180000).Wifi(W.wifiApLevel, 60)
                 .Time(120).Wifi(W.wifiError, "Timeout")
                 .Time(180).Wifi(W.wifiConnBssid, B).Wifi(W.wifiConnLevel, 50)
-                .Time(300).Wifi(W.wifiState, "disconnected")
+                .Time(300).Wifi(W.wifiState, "disconnected").Wifi(W.wifiError, "NoProfile")
                 .Write(path);
         }
 
@@ -67,6 +67,7 @@ namespace Analyzer.Tests
                 "03/02/2026,2,0,  [connected->disconnected,1],  [unknown->connected,1]",
                 Id(A) + ",Time Connected:,1,384,  [256,1]LastRSS:,1,192,  [128,1]",
                 Id(B) + ",Time Connected:,1,192,  [128,1]LastRSS:,1,96,  [64,1]",
+                "03/02/2026,NoProfile,  [" + Id(B) + ",1]",
                 "03/02/2026,Timeout,  [" + Id(A) + ",1]",
                 "03/02/2026," + Id(A) + ",True,RSNA-PSK,CCMP",
                 "03/02/2026," + Id(B) + ",True,RSNA-PSK,CCMP",
@@ -81,6 +82,19 @@ namespace Analyzer.Tests
             WriteWifiFile(dir + "/w2.da5");
             Summarize(dir);
             Assert.Equal(ap, File.ReadAllLines(dir + "/AP.td5"));
+        }
+
+        [Fact]
+        public void AWifiReportThatCannotBeWrittenKeepsTheSampleFiles()
+        {
+            string dir = SampleFile.NewFolder();
+            WriteWifiFile(dir + "/w1.da5");
+            Directory.CreateDirectory(dir + "/WIFI" + DateTime.Now.ToString("yyyyMMdd") + ".tdt");
+
+            string log = SampleFile.Logged(() => Summarize(dir));
+
+            Assert.Contains("Exception writing wifi Summary", log);
+            Assert.True(File.Exists(dir + "/w1.da5"));
         }
 
         static List<Interval.wifi_ctrSample> Scan(params string[] bssids)

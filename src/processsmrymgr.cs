@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using System.IO;
 using Microsoft.Win32;
@@ -48,7 +49,7 @@ namespace Analyzer
                 {
                     TimeSpan utcOffset = TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now.ToLocalTime());
                     this.baseUTCOffset_sec = utcOffset.TotalSeconds.ToString();
-                    this.locale = CultureOps.LocalCulture.ToString();
+                    this.locale = CultureInfo.CurrentCulture.ToString();
                     this.OS_version = Environment.OSVersion.Version.ToString();
                     this.OS_servicePack = "GFX:" + getGraphicsCard() + " SP:" + Environment.OSVersion.ServicePack.ToString();
                     this.RAM_installed = countPhysicalMemory();

@@ -566,48 +566,48 @@ namespace Analyzer
             // file.
             string wifiFile = DtConfig.FullPathname(DtConfig.WifiFileName);
             string apFile = DtConfig.FullPathname(DtConfig.ApFileName); //For associated AP files
-            StreamWriter sw18 = null;
-            StreamWriter swap = null;
+            StreamWriter wifiWriter = null;
+            StreamWriter apWriter = null;
             bool saved = false;
             try
             {
-                sw18 = new StreamWriter(wifiFile);
-                sw18.AutoFlush = true;
+                wifiWriter = new StreamWriter(wifiFile);
+                wifiWriter.AutoFlush = true;
 
                 //In case there is more than one Interface/Card, do it for each combination.
                 foreach (KeyValuePair<string, WifiInterface> data in Interface_Dict)
                 {
-                    sw18.WriteLine("[VersionDate]");
-                    sw18.WriteLine("{0}", DtConfig.VersionDate.ToString("MM\\/dd\\/yyyy HH\\:mm\\:ss"));
-                    HeaderSave htSummarySaveDescriptor = new HeaderSave(sw18);
-                    htSummarySaveDescriptor.WriteHeaderStream(DtConfig, MySysInfo, data.Value.currState.InterfaceCard,
+                    wifiWriter.WriteLine("[VersionDate]");
+                    wifiWriter.WriteLine("{0}", DtConfig.VersionDate.ToString("MM\\/dd\\/yyyy HH\\:mm\\:ss"));
+                    HeaderSave headerSave = new HeaderSave(wifiWriter);
+                    headerSave.WriteHeaderStream(DtConfig, MySysInfo, data.Value.currState.InterfaceCard,
                          RequestedIntervalStart, RequestedIntervalEnd);
 
-                    WifiStateSave wifiStateSave = new WifiStateSave(sw18);
+                    WifiStateSave wifiStateSave = new WifiStateSave(wifiWriter);
                     // WifiStateSave writes its own header inside WriteItems, so it has no separate
                     // WriteHeaderStream call.
                     wifiStateSave.WriteItems(data.Value.wifiStateTable.stateTable);
-                    WifiStateTransitSave wifiStateTransitSave = new WifiStateTransitSave(sw18);
+                    WifiStateTransitSave wifiStateTransitSave = new WifiStateTransitSave(wifiWriter);
                     wifiStateTransitSave.WriteHeaderStream();
                     wifiStateTransitSave.WriteItems(data.Value.wifiStateTable.stateTransitTable);
-                    WifiConnectedSave wifiConnectedSave = new WifiConnectedSave(sw18);
+                    WifiConnectedSave wifiConnectedSave = new WifiConnectedSave(wifiWriter);
                     wifiConnectedSave.WriteHeaderStream();
                     wifiConnectedSave.WriteItems(data.Value.wifiConnectedTable);
-                    WifiErrorSave wifiErrorSave = new WifiErrorSave(sw18);
+                    WifiErrorSave wifiErrorSave = new WifiErrorSave(wifiWriter);
                     wifiErrorSave.WriteHeaderStream();
                     wifiErrorSave.WriteItems(data.Value.wifiErrorTable);
-                    WifiApSave wifiApSave = new WifiApSave(sw18);
+                    WifiApSave wifiApSave = new WifiApSave(wifiWriter);
                     wifiApSave.WriteHeaderStream();
                     // The access point, RSS, channel and locale sections read the shared registry,
                     // so their contents are the same for every interface.
                     wifiApSave.WriteItems(apRegistry);
-                    WifiRssSave wifiRssSave = new WifiRssSave(sw18);
+                    WifiRssSave wifiRssSave = new WifiRssSave(wifiWriter);
                     wifiRssSave.WriteHeaderStream();
                     wifiRssSave.WriteItems(apRegistry);
-                    WifiChannelSave wifiChannelSave = new WifiChannelSave(sw18);
+                    WifiChannelSave wifiChannelSave = new WifiChannelSave(wifiWriter);
                     wifiChannelSave.WriteHeaderStream();
                     wifiChannelSave.WriteItems(apRegistry);
-                    WifiApLocaleSave wifiApLocaleSave = new WifiApLocaleSave(sw18);
+                    WifiApLocaleSave wifiApLocaleSave = new WifiApLocaleSave(wifiWriter);
                     wifiApLocaleSave.WriteHeaderStream();
                     wifiApLocaleSave.WriteItems(apRegistry);
 
@@ -617,19 +617,19 @@ namespace Analyzer
                     {
                         File.Delete(apFile);
                     }
-                    swap = new StreamWriter(apFile);
-                    swap.AutoFlush = true;
+                    apWriter = new StreamWriter(apFile);
+                    apWriter.AutoFlush = true;
 
-                    ApFileSave apFileSave = new ApFileSave(swap);
+                    ApFileSave apFileSave = new ApFileSave(apWriter);
                     apFileSave.WriteHeaderStream();
                     apFileSave.WriteItems(apHash);
-                    ApFileLocaleSave apLocaleSave = new ApFileLocaleSave(swap);
+                    ApFileLocaleSave apLocaleSave = new ApFileLocaleSave(apWriter);
                     apLocaleSave.WriteHeaderStream("");
                     apLocaleSave.WriteItems(apRegistry);
 
-                    swap.Close();
+                    apWriter.Close();
                 }
-                sw18.Close();
+                wifiWriter.Close();
                 saved = true;
             }
             catch (Exception e)
@@ -637,8 +637,8 @@ namespace Analyzer
                 globalData.addmsg("Warning: Exception writing wifi Summary to file: <" + wifiFile + ">. Exception: <" + e.Message + ">.");
                 // On failure both partial outputs are closed and removed, so MoveToUpload below
                 // finds no file and uploads nothing.
-                if (sw18 != null) sw18.Dispose();
-                if (swap != null) swap.Dispose();
+                if (wifiWriter != null) wifiWriter.Dispose();
+                if (apWriter != null) apWriter.Dispose();
                 if (File.Exists(wifiFile))
                 {
                     File.Delete(wifiFile);
@@ -680,8 +680,8 @@ namespace Analyzer
         {
             try
             {
-                DirectoryInfo thermalDirInfo = new DirectoryInfo(deleteFromFolder);
-                FileInfo[] tdtInfo = thermalDirInfo.GetFiles(deleteFilenames);
+                DirectoryInfo deleteDirInfo = new DirectoryInfo(deleteFromFolder);
+                FileInfo[] tdtInfo = deleteDirInfo.GetFiles(deleteFilenames);
                 // Nothing matched the pattern, so there is nothing to delete.
                 if (tdtInfo.GetLength(0) < 1)
                 {
@@ -737,8 +737,8 @@ namespace Analyzer
                 sw.AutoFlush = true;
                 sw.WriteLine("[VersionDate]");
                 sw.WriteLine("{0}", DtConfig.VersionDate.ToString("MM\\/dd\\/yyyy HH\\:mm\\:ss"));
-                HeaderSave htSummarySaveDescriptor = new HeaderSave(sw);
-                htSummarySaveDescriptor.WriteHeaderStream(DtConfig, MySysInfo, devCollected,
+                HeaderSave headerSave = new HeaderSave(sw);
+                headerSave.WriteHeaderStream(DtConfig, MySysInfo, devCollected,
                      RequestedIntervalStart, RequestedIntervalEnd);
                 foreach (FileInfo tdt in tdtInfo)
                 {

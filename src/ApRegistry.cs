@@ -126,11 +126,11 @@ namespace Analyzer
         /// </summary>
         public void StoreScanSample(int cidx_ScanningSample, List<Interval.wifi_ctrSample> wifi_ctrvals, DateTime time) {
             ApData newCurrAp = null;
-            for (int psendParseIndex = cidx_ScanningSample; wifi_ctrvals != null && psendParseIndex + 2 < wifi_ctrvals.Count; psendParseIndex += 3)
+            for (int scanIndex = cidx_ScanningSample; wifi_ctrvals != null && scanIndex + 2 < wifi_ctrvals.Count; scanIndex += 3)
             {
-                string bssid = (wifi_ctrvals[psendParseIndex].wifiType == Interval.wifiSampleTypes.wifiApBssid) ? wifi_ctrvals[psendParseIndex].wifiString : "";
-                int frequency = (wifi_ctrvals[psendParseIndex + 1].wifiType == Interval.wifiSampleTypes.wifiApFrequency) ? wifi_ctrvals[psendParseIndex + 1].val : -1;
-                int rss = (wifi_ctrvals[psendParseIndex + 2].wifiType == Interval.wifiSampleTypes.wifiApLevel) ? wifi_ctrvals[psendParseIndex + 2].val : -1;
+                string bssid = (wifi_ctrvals[scanIndex].wifiType == Interval.wifiSampleTypes.wifiApBssid) ? wifi_ctrvals[scanIndex].wifiString : "";
+                int frequency = (wifi_ctrvals[scanIndex + 1].wifiType == Interval.wifiSampleTypes.wifiApFrequency) ? wifi_ctrvals[scanIndex + 1].val : -1;
+                int rss = (wifi_ctrvals[scanIndex + 2].wifiType == Interval.wifiSampleTypes.wifiApLevel) ? wifi_ctrvals[scanIndex + 2].val : -1;
                 // -1 stands for a missing field. A triple whose types do not line up is reported
                 // and skipped, and the chain carries on.
                 if (bssid != "" && frequency != -1 && rss != -1)

@@ -23,7 +23,7 @@ namespace Analyzer
 		/// </summary>
 		public List<string> GetRegistrySubKeys()
 		{
-			List<string> respons = new List<string>();
+			List<string> response = new List<string>();
 			try
 			{
                 RegistryKey Key = Registry.LocalMachine.OpenSubKey(REGISTRY_USER_ESRV_SVC_PORTS);
@@ -35,7 +35,7 @@ namespace Analyzer
 					{
 						if (subKeyName.StartsWith("49"))
 						{
-							respons.Add(subKeyName);
+							response.Add(subKeyName);
 						}
 					}
                     Key.Close();
@@ -43,7 +43,7 @@ namespace Analyzer
 			}
 			catch
 			{}
-			return respons;
+			return response;
 		}
 
         [PermissionSet(SecurityAction.Demand, Name = "FullTrust")]

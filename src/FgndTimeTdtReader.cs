@@ -50,8 +50,7 @@ namespace Analyzer
                     }
                     sr = new StreamReader(pathname);
                     string linestr = null;
-                    string incommingSeparator = ",";
-                    char[] iosep = incommingSeparator.ToCharArray();
+                    char[] iosep = ",".ToCharArray();
                     string[] splitter = null;
 
                     // Lines before the [FgndExeWinSize] header are skipped. If the header never
@@ -273,7 +272,7 @@ namespace Analyzer
                     samples += hist.Value;
                     sum += (double)hist.Key * hist.Value;
                 }
-                sw.Write("{0},{1},{2},{3}", kvp.Key.ToString(dateFormat), apId, samples, sum / (double)samples);
+                sw.Write("{0},{1},{2},{3}", kvp.Key.ToString(dateFormat), apId, samples, sum / samples);
                 // Brief mode drops the brackets and spaces around each bin and count pair.
                 string s = (SummarySaveDescriptor.brief) ? ",{0},{1}" : ",  [{0},{1}]";
                 foreach (var hist in kvp.Value)
@@ -434,7 +433,7 @@ namespace Analyzer
                     sum += (hist.Key + 2d * hist.Key) / 2d * hist.Value;
                 }
 
-                sw.Write("{0},{1},{2},{3}", kvp.Key, "Time Connected:", samples, sum / (double)samples);
+                sw.Write("{0},{1},{2},{3}", kvp.Key, "Time Connected:", samples, sum / samples);
                 s = (SummarySaveDescriptor.brief) ? ",{0},{1}" : ",  [{0},{1}]";
                 foreach (var hist in kvp.Value)
                 {
@@ -451,7 +450,7 @@ namespace Analyzer
                     sum += (hist.Key + 2d * hist.Key) / 2d * hist.Value;
                 }
 
-                sw.Write("{0},{1},{2}", "LastRSS:", samples, sum / (double)samples);
+                sw.Write("{0},{1},{2}", "LastRSS:", samples, sum / samples);
                 s = (SummarySaveDescriptor.brief) ? ",{0},{1}" : ",  [{0},{1}]";
                 foreach (var hist in wifiConnectedTable.lastRssDict[kvp.Key])
                 {

@@ -107,7 +107,7 @@ namespace Analyzer
                     totOccurred += stateData.Value.occurred;
                     // This adds the seconds field of each transition's entry time (0 to 59), not a
                     // duration. The third column is a raw sum and is not divided by the count.
-                    totInState += (double)stateData.Value.enteredTime.Second;
+                    totInState += stateData.Value.enteredTime.Second;
                 }
 
                 sw.Write("{0},{1},{2}", transits.Key.ToString(dateFormat), totOccurred, totInState);
@@ -743,7 +743,7 @@ namespace Analyzer
                 foreach (FileInfo tdt in tdtInfo)
                 {
                     sources = tdt.Name;
-                    sr = (StreamReader)tdt.OpenText();
+                    sr = tdt.OpenText();
                     if (sr != null)
                     {
                         while (!sr.EndOfStream)

@@ -53,8 +53,7 @@ namespace Analyzer
                 
                 sr = new StreamReader(pathname);
                 string linestr = null;
-                string incommingSeparator = ",";
-                char[] iosep = incommingSeparator.ToCharArray();
+                char[] iosep = ",".ToCharArray();
                 string[] splitter = null;
 
                 linestr = sr.ReadLine();

@@ -67,12 +67,12 @@ namespace Analyzer
             {
                 StringBuilder sBuilder = new StringBuilder();
 
-                sBuilder.Append("baseUTCOffset_sec=" + this.baseUTCOffset_sec.ToString() + "\n");
+                sBuilder.Append("baseUTCOffset_sec=" + this.baseUTCOffset_sec + "\n");
                 sBuilder.Append("locale=" + this.locale + "\n");
                 sBuilder.Append("OS_version=" + this.OS_version + "\n");
                 sBuilder.Append("OS_servicePack=" + this.OS_servicePack + "\n");
                 sBuilder.Append("RAM_installed=" + this.RAM_installed.ToString() + "\n");
-                sBuilder.Append("default_browser=" + this.defaultBrowser.ToString() + "\n");
+                sBuilder.Append("default_browser=" + this.defaultBrowser + "\n");
 
                 return sBuilder.ToString();
             }
@@ -519,8 +519,7 @@ namespace Analyzer
 
             try
             {
-                TextWriter returningTxtWriter = new StreamWriter(directory + @"\" + pListFileName);
-                return returningTxtWriter;
+                return new StreamWriter(directory + @"\" + pListFileName);
             }
             catch (Exception e)
             {

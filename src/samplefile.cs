@@ -52,8 +52,7 @@ namespace Analyzer
         internal void restore(BinaryReader br)
         {
             flags = br.ReadUInt16();
-            UInt16 tmp = br.ReadUInt16();
-            type = (sampleTypes)tmp;
+            type = (sampleTypes)br.ReadUInt16();
             index = br.ReadUInt32();
             // Counter samples carry a double and every other type carries a UInt64. Both take 8
             // bytes, so the record size stays fixed.
@@ -218,8 +217,7 @@ namespace Analyzer
             // joined into one 64-bit value.
             uint low = br.ReadUInt32();
             uint high = br.ReadUInt32();
-            long longtime = ((long)high << 32) | low;
-            return longtime;
+            return ((long)high << 32) | low;
         }
 
         internal static string cvtdate(long time)

@@ -83,13 +83,13 @@ namespace Analyzer
         /// file, or the next section's header. A malformed row stops the whole read with a
         /// ReptReadException.
         /// </summary>
-        public void ParseReptSection(ReptSection ReptSection, ReptSection NextReptSection, string filename, StreamReader sw, ref string linestr,
+        public void ParseReptSection(ReptSection ReptSection, ReptSection NextReptSection, string filename, StreamReader sr, ref string linestr,
             char[] delimiter, ref string[] splitter)
         {
             // Find ReportSection
             while (linestr == "")
             {
-                linestr = sw.ReadLine();
+                linestr = sr.ReadLine();
             }
             // A file that ends before the header leaves linestr null here, so StartsWith throws,
             // and the caller catches that too.
@@ -99,7 +99,7 @@ namespace Analyzer
                     ReptSection.Name() + ". Linestr:<" + linestr + ">");
             }
 
-            linestr = sw.ReadLine();
+            linestr = sr.ReadLine();
             while ((linestr != null) && (linestr != "")
                     && !linestr.StartsWith(NextReptSection.Name()))
             {
@@ -115,7 +115,7 @@ namespace Analyzer
                 }
                 do
                 {
-                    linestr = sw.ReadLine();
+                    linestr = sr.ReadLine();
                 }
                 while ((linestr != null) && (linestr == "")
                     && !linestr.StartsWith(NextReptSection.Name()));
